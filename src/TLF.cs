@@ -10,9 +10,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Icon = System.Drawing.Icon;
-using Application = System.Windows.Forms.Application;
-using Color = System.Drawing.Color;
 
 class TLF : Form {
 readonly string root=AppDomain.CurrentDomain.BaseDirectory; string url; Process server;
