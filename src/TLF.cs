@@ -35,14 +35,14 @@ Shown+=async(s,e)=>await Start();FormClosed+=(s,e)=>Stop();}
 /// Removes WS_CAPTION but adds WS_SYSMENU, WS_MINIMIZEBOX and WS_MAXIMIZEBOX, so the borderless
 /// window still minimizes from the taskbar and keeps its system menu.
 /// </summary>
-protected override CreateParams CreateParams { get { var c=base.CreateParams; c.Style &= ~0x00C00000; c.Style |= unchecked((int)0x000B0000); return c; } }
+protected override CreateParams CreateParams { get { var c=base.CreateParams; c.Style &= ~0x00C00000; c.Style |= 0x000B0000; return c; } }
 /// <summary>
 /// Only when the window is in its normal state and the default hit result is HTCLIENT (1), an
 /// 8-pixel edge band is reported as a resize border (10–17 are the HTLEFT…HTBOTTOMRIGHT codes).
 /// LParam holds signed screen coordinates, so the short casts keep negative values on multi-monitor
 /// setups.
 /// </summary>
-protected override void WndProc(ref Message m){ base.WndProc(ref m); const int WM_NCHITTEST=0x0084; if(m.Msg==WM_NCHITTEST && WindowState==FormWindowState.Normal && m.Result==(IntPtr)1){ long l=m.LParam.ToInt64(); var p=PointToClient(new Point(unchecked((short)(l&0xffff)),unchecked((short)((l>>16)&0xffff)))); int g=8; bool left=p.X<g,right=p.X>=ClientSize.Width-g,top=p.Y<g,bottom=p.Y>=ClientSize.Height-g; int r=top?left?13:right?14:12:bottom?left?16:right?17:15:left?10:right?11:1; m.Result=(IntPtr)r; } }
+protected override void WndProc(ref Message m){ base.WndProc(ref m); const int WM_NCHITTEST=0x0084; if(m.Msg==WM_NCHITTEST && WindowState==FormWindowState.Normal && m.Result==(IntPtr)1){ long l=m.LParam.ToInt64(); var p=PointToClient(new Point(unchecked((short)(l&0xffff)),unchecked((short)((l>>16)&0xffff)))); int g=8; bool left=p.X<g,right=p.X>=ClientSize.Width-g,top=p.Y<g,bottom=p.Y>=ClientSize.Height-g; m.Result=(IntPtr)(top?left?13:right?14:12:bottom?left?16:right?17:15:left?10:right?11:1); } }
 /// <summary>
 /// When restoring, the size is clamped to at most 1100×750 and at least 640×480, then centred in
 /// the current screen's working area.
@@ -70,7 +70,7 @@ async Task Start(){try{
  if(!File.Exists(php)||!File.Exists(Path.Combine(gui,"index.html")))throw new Exception("Place TLF.exe in your TLF folder, alongside runtime and gui-web.");
  // The ini is rewritten on each start so the extension path follows the folder's current location;
  // forward slashes are used in that path.
- string tmplate=Path.Combine(root,"runtime","php","tlf-php.ini-template");File.WriteAllText(Path.Combine(root,"runtime","php","php.ini"),File.ReadAllText(tmplate).Replace("__TLF_EXTENSION_DIR__",ext),new UTF8Encoding(false));
+ File.WriteAllText(Path.Combine(root,"runtime","php","php.ini"),File.ReadAllText(Path.Combine(root,"runtime","php","tlf-php.ini-template")).Replace("__TLF_EXTENSION_DIR__",ext),new UTF8Encoding(false));
  // The probe listener is stopped before PHP binds the port, so another program could take it in
  // between; the health check below would then fail or report a wrong body.
  int port=0;for(int p=8890;p<=8910;p++){var l=new TcpListener(IPAddress.Loopback,p);try{l.Start();port=p;break;}catch(SocketException){}finally{l.Stop();}}
