@@ -42,7 +42,7 @@ protected override CreateParams CreateParams { get { var c=base.CreateParams; c.
 /// LParam holds signed screen coordinates, so the short casts keep negative values on multi-monitor
 /// setups.
 /// </summary>
-protected override void WndProc(ref Message m){ base.WndProc(ref m); const int WM_NCHITTEST=0x0084; if(m.Msg==WM_NCHITTEST && WindowState==FormWindowState.Normal && m.Result==(IntPtr)1){ long l=m.LParam.ToInt64(); var p=PointToClient(new Point(unchecked((short)(l&0xffff)),unchecked((short)((l>>16)&0xffff)))); int g=8; bool left=p.X<g,right=p.X>=ClientSize.Width-g,top=p.Y<g,bottom=p.Y>=ClientSize.Height-g; m.Result=(IntPtr)(top?left?13:right?14:12:bottom?left?16:right?17:15:left?10:right?11:1); } }
+protected override void WndProc(ref Message m){ base.WndProc(ref m); const int WM_NCHITTEST=0x0084; if(m.Msg==WM_NCHITTEST && WindowState==FormWindowState.Normal && m.Result==(IntPtr)1){ long l=m.LParam.ToInt64(); var p=PointToClient(new Point(unchecked((short)(l&0xffff)),unchecked((short)((l>>16)&0xffff)))); int edge=8; bool left=p.X<edge,right=p.X>=ClientSize.Width-edge,top=p.Y<edge,bottom=p.Y>=ClientSize.Height-edge; m.Result=(IntPtr)(top?left?13:right?14:12:bottom?left?16:right?17:15:left?10:right?11:1); } }
 /// <summary>
 /// When restoring, the size is clamped to at most 1100×750 and at least 640×480, then centred in
 /// the current screen's working area.
@@ -64,7 +64,7 @@ void AddTitleBar(){
  Controls.Add(bar);bar.SendToBack();view.BringToFront();
 }
 
-static string Q(string s)=>"\""+s+"\"";
+static string Quote(string s)=>"\""+s+"\"";
 async Task Start(){try{
  string php=Path.Combine(root,"runtime","php","php.exe"),gui=Path.Combine(root,"gui-web"),ext=Path.Combine(root,"runtime","php","ext").Replace('\\','/');
  if(!File.Exists(php)||!File.Exists(Path.Combine(gui,"index.html")))throw new Exception("Place TLF.exe in your TLF folder, alongside runtime and gui-web.");
@@ -80,7 +80,7 @@ async Task Start(){try{
  // LimitFlags and 0x2000 is KILL_ON_JOB_CLOSE, so the PHP server dies when the last job handle
  // closes, even if this process crashes. Class 9 selects the extended limit information.
  IntPtr info=Marshal.AllocHGlobal(144);try{for(int i=0;i<144;i++)Marshal.WriteByte(info,i,0);Marshal.WriteInt32(info,16,0x00002000);if(!SetInformationJobObject(job,9,info,144))throw new Exception("Could not configure TLF process cleanup.");}finally{Marshal.FreeHGlobal(info);}
- var psi=new ProcessStartInfo(php,"-d opcache.enable=0 -d opcache.enable_cli=0 -S 127.0.0.1:"+port+" -t "+Q(gui)+" "+Q(Path.Combine(root,"bin","tlf-gui-router.php")));
+ var psi=new ProcessStartInfo(php,"-d opcache.enable=0 -d opcache.enable_cli=0 -S 127.0.0.1:"+port+" -t "+Quote(gui)+" "+Quote(Path.Combine(root,"bin","tlf-gui-router.php")));
  // An empty PHP_INI_SCAN_DIR and PHPRC pointing at the bundled folder keep the server from loading
  // other ini files on the machine.
  psi.UseShellExecute=false;psi.CreateNoWindow=true;psi.WorkingDirectory=root;psi.EnvironmentVariables["PHPRC"]=Path.Combine(root,"runtime","php");psi.EnvironmentVariables["PHP_INI_SCAN_DIR"]="";
